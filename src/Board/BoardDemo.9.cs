@@ -121,7 +121,7 @@ namespace CardGame.Board
                 // changes mana, hand and board.
                 var legal = game.GetLegalActions();
                 var act = agent.ChooseMainAction(view, legal);
-                if (act.Kind == ActionKind.EndMain) break;
+                if (act.Kind == ActionKind.DoneMain) break;
                 yield return ApplyAnimated(act, 0.5f);
             }
         }

@@ -232,9 +232,9 @@ namespace CardGame.Engine
             {
                 List<GameAction> legal = GetLegalActions();
                 GameAction a = agent.ChooseMainAction(v, legal);
-                // An EndTurn choice leaves the loop without being checked against the legal list
+                // A DoneMain choice leaves the loop without being checked against the legal list
                 // or applied.
-                if (a.Kind == ActionKind.EndTurn) break;
+                if (a.Kind == ActionKind.DoneMain) break;
                 // Relies on GameAction equality against the freshly built list; an illegal choice
                 // throws rather than being skipped.
                 if (!legal.Contains(a)) throw new InvalidOperationException("Agent '" + agent.Name + "' returned an illegal action: " + a);

@@ -84,7 +84,7 @@ namespace CardGame.Engine
             for (int i = 0; i < legal.Count; i++)
             {
                 var a = legal[i];
-                if (a.Kind == ActionKind.Done) continue;
+                if (a.Kind == ActionKind.DoneMain) continue;
                 double s = Score(view, a);
                 if (s <= 0) continue;
                 // Jitter under 0.001 breaks ties between equal scores at random without reordering
@@ -287,7 +287,7 @@ namespace CardGame.Engine
             for (int step = 0; step < 40 && !c.IsOver; step++)
             {
                 var a = Baseline.ChooseMainAction(view, c.GetLegalActions());
-                if (a.Kind == ActionKind.Done) break;
+                if (a.Kind == ActionKind.DoneMain) break;
                 c.Apply(a);
             }
             if (c.IsOver) return;
@@ -308,7 +308,7 @@ namespace CardGame.Engine
                 var c = game.CloneForSearch();
                 // For Done nothing is applied, but FinishTurn still lets the baseline play on, so
                 // Done is scored by the baseline's continuation.
-                if (a.Kind != ActionKind.Done) c.Apply(a);
+                if (a.Kind != ActionKind.DoneMain) c.Apply(a);
                 FinishTurn(c, me);
                 double ev = Eval(c, me) + (a.Equals(greedy) ? 0.01 : 0.0);
                 if (ev > bestScore) { bestScore = ev; best = a; }
