@@ -123,37 +123,6 @@ namespace CardGame.Board
         };
 
         /// <summary>
-        /// Five prefab paths, so a valid index runs from 0 to 4.
-        /// </summary>
-        static readonly string[] BossMonsterPaths =
-        {
-            "Assets/Monsters Ultimate Pack 09 Cute Series/Cyclops Bat Cute Series/Prefabs/Cyclops Bat.prefab",
-            "Assets/Monsters Ultimate Pack 09 Cute Series/Dragon Water Cute Series/Prefabs/Dragon Water.prefab",
-            "Assets/Monsters Ultimate Pack 09 Cute Series/Imp Mischief Cute Series/Prefabs/Imp Mischief.prefab",
-            "Assets/Monsters Ultimate Pack 09 Cute Series/Treant Minion Cute Series/Prefabs/Treant Minion Evergreen.prefab",
-            "Assets/Monsters Ultimate Pack 09 Cute Series/Worm Stink Cute Series/Prefabs/Worm Stink.prefab",
-        };
-        /// <summary>
-        /// Animator state names stored as plain strings, unlike Idle and Die below, which are
-        /// pre-hashed.
-        /// </summary>
-        static readonly string[] BossCastStates = { "Cast Spell", "Cast Spell 01", "Projectile Attack" };
-        /// <summary>
-        /// StringToHash runs once in the static initializer. Animator calls can then take the int
-        /// id without hashing the name each frame. The id matches only a state named exactly
-        /// "Idle".
-        /// </summary>
-        static readonly int BossIdleHash = Animator.StringToHash("Idle");
-        static readonly int BossDieHash = Animator.StringToHash("Die");
-        /// <summary>
-        /// RGBA components from 0 to 1: a light green with full alpha.
-        /// </summary>
-        static readonly Color PoisonBubble = new Color(0.35f, 1f, 0.3f, 1f);
-        /// <summary>
-        /// A light blue with full alpha.
-        /// </summary>
-        static readonly Color HealBubble = new Color(0.4f, 0.75f, 1f, 1f);
-        /// <summary>
         /// -1 lies outside the seat range 0 to 1, so no seat is selected at start.
         /// </summary>
         int bossMonsterSeat = -1;
@@ -169,28 +138,6 @@ namespace CardGame.Board
         [Header("Card frames (Fantasy RPG bundle)")]
         [Tooltip("Draw cards with the Fantasy RPG frames. Uncheck for the plain colored cards.")]
         public bool useCardFrames = true;
-        /// <summary>
-        /// Thirteen keys map to sprite paths: three card backgrounds (creature, spell, rare), a
-        /// picture back and picture frame, normal and rare outer frames, name and text panels, two
-        /// atlases (icons, gems), and two status glows. The indexer throws KeyNotFoundException for
-        /// a key not listed; TryGetValue returns false instead.
-        /// </summary>
-        static readonly Dictionary<string, string> CardFramePaths = new Dictionary<string, string>
-        {
-            { "cardBgCreature", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Cards BG/Sprite_Background_CardBG1.png" },
-            { "cardBgSpell", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Cards BG/Sprite_Background_CardBG3.png" },
-            { "cardBgRare", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Cards BG/Sprite_Background_CardBG2.png" },
-            { "cardPicBack", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Pictures/Sprite_Background_Pic1.png" },
-            { "cardPicFrame", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Frames Inner/Sprite_Frame_CardPicFrame1.png" },
-            { "cardFrame", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Frames Outter/Sprite_Frame_CardFrontFrame.png" },
-            { "cardFrameRare", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Frames Outter/Sprite_Frame_CardFrontFrame2.png" },
-            { "cardNamePanel", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Text Panels/Sprite_Background_NameTextPanel.png" },
-            { "cardTextPanel", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Text Panels/Sprite_Background_TextPanel.png" },
-            { "cardIcons", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Icons/Sprite_Atlass_Icons.png" },
-            { "cardGems", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Icons/Sprite_Atlass_RarityGems.png" },
-            { "cardGlowPlayable", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Status/Sprite_Background_StatusHover.png" },
-            { "cardGlowSelected", "Assets/Just5Store/Fantasy RPG/Fantasy RPG - Card Game/Fantasy RPG - Card Frames & UI Elements/Art/Sprites/Status/Sprite_Background_StatusActive.png" },
-        };
 
         [Header("Champions: the characters who command each side")]
         public bool showChampions = true;
@@ -203,33 +150,6 @@ namespace CardGame.Board
         [Tooltip("The character packs ship with no animations, so the arms are lowered by code. -1 lowers them the most; 0 leaves the T-pose.")]
         [Range(-1f, 1f)]
         public float armsDown = -0.9f;
-        /// <summary>
-        /// Three class keys: knight, mage and archer. Lookups are case-sensitive, because the
-        /// dictionary uses the default string comparer.
-        /// </summary>
-        static readonly Dictionary<string, string> ChampionPaths = new Dictionary<string, string>
-        {
-            { "knight", "Assets/Male Knight Pack 01 Cute Series/02 Customized Sample Prefabs/Male Knight 01.prefab" },
-            { "mage", "Assets/Male Mage Pack 01 Cute Series/02 Customized Sample Prefabs/Male Mage 01.prefab" },
-            { "archer", "Assets/Male Archer Pack 01 Cute Series/02 Customized Sample Prefabs/Male Archer 01.prefab" },
-        };
-        /// <summary>
-        /// Exactly SeatCount entries: the knight path, then the mage path. Both also appear as
-        /// values in ChampionPaths.
-        /// </summary>
-        static readonly string[] DefaultChampionPaths =
-        {
-            "Assets/Male Knight Pack 01 Cute Series/02 Customized Sample Prefabs/Male Knight 01.prefab",
-            "Assets/Male Mage Pack 01 Cute Series/02 Customized Sample Prefabs/Male Mage 01.prefab",
-        };
-        /// <summary>
-        /// Gold tone, full alpha.
-        /// </summary>
-        static readonly Color CardBoxPlayable = new Color(1f, 0.82f, 0.25f, 1f);
-        /// <summary>
-        /// Green tone, full alpha.
-        /// </summary>
-        static readonly Color CardBoxSelected = new Color(0.35f, 1f, 0.4f, 1f);
         /// <summary>
         /// Each seat has one slot in the four parallel arrays that follow, all sized by SeatCount.
         /// Entries start as null, null, Vector3.zero and false.
@@ -401,13 +321,6 @@ namespace CardGame.Board
         /// </summary>
         readonly int[] juiceLife = new int[SeatCount];
         readonly int[] juiceHand = new int[SeatCount];
-        /// <summary>
-        /// The ids are computed once. _BaseColor is the main colour property of URP and HDRP Lit
-        /// shaders, and _Color is the main colour of the built-in Standard shader, so holding both
-        /// covers either kind of material.
-        /// </summary>
-        static readonly int JuiceBaseColorId = Shader.PropertyToID("_BaseColor");
-        static readonly int JuiceColorId = Shader.PropertyToID("_Color");
 
         [Header("Adventure (every number here is a proposal: tune freely)")]
         [Tooltip("Rows of nodes before the boss.")]
@@ -545,27 +458,6 @@ namespace CardGame.Board
         /// </summary>
         public float sceneryZMin = -7.5f;
         public float sceneryZMax = 8f;
-        /// <summary>
-        /// Four tree prefab paths.
-        /// </summary>
-        static readonly string[] DefaultTallPaths =
-        {
-            "Assets/Low Poly Forest Set/Prefabs/Tree 01.prefab", "Assets/Low Poly Forest Set/Prefabs/Tree 02.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Tree 03.prefab", "Assets/Low Poly Forest Set/Prefabs/Tree 04.prefab",
-        };
-        /// <summary>
-        /// Thirteen low prefab paths: rocks, logs, mushrooms and grass.
-        /// </summary>
-        static readonly string[] DefaultLowPaths =
-        {
-            "Assets/Low Poly Forest Set/Prefabs/Rock 01.prefab", "Assets/Low Poly Forest Set/Prefabs/Rock 02.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Rock 03.prefab", "Assets/Low Poly Forest Set/Prefabs/Rock 04.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Rock 05.prefab", "Assets/Low Poly Forest Set/Prefabs/Rock 06.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Tree Log 01.prefab", "Assets/Low Poly Forest Set/Prefabs/Tree Log 02.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Tree Log 03.prefab", "Assets/Low Poly Forest Set/Prefabs/Mushroom 01.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Mushroom 02.prefab", "Assets/Low Poly Forest Set/Prefabs/Grass 01.prefab",
-            "Assets/Low Poly Forest Set/Prefabs/Grass 02.prefab",
-        };
 
         [Header("Title card (shown once at launch, before the main menu)")]
         public bool showTitleCard = true;

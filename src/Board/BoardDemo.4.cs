@@ -151,9 +151,9 @@ namespace CardGame.Board
 
                 if (hmode == HumanMode.Targeting)
                 {
-                    // Seat 0 is targeted as PlayerSelf and seat 1 as PlayerOpp; index 0 is passed
+                    // Seat 0 is targeted as OwnPlayer and seat 1 as EnemyPlayer; index 0 is passed
                     // for both.
-                    TargetKind tk = p == 0 ? TargetKind.PlayerSelf : TargetKind.PlayerOpp;
+                    TargetKind tk = p == 0 ? TargetKind.OwnPlayer : TargetKind.EnemyPlayer;
                     if (IsTarget(tk, 0))
                     {
                         // Without hero bounds, null is passed, so no champion can be marked.

@@ -597,7 +597,7 @@ namespace CardGame.Board
                     StartAdventureDuel(advEncounterNode);
                     // The taunt is only posted when starting the duel actually switched to the
                     // duel screen.
-                    if (advScreen == AdvScreen.Duel) Say(T("enc.too_slow", "Too slow! They catch you."));
+                    if (advScreen == AdvScreen.None) Say(T("enc.too_slow", "Too slow! They catch you."));
                     return;
                 }
             }

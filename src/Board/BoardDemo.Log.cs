@@ -11,8 +11,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using CardGame.Assets;
-using CardGame.Effects;
 using CardGame.Engine;
 using Debug = UnityEngine.Debug;
 namespace CardGame.Board {
@@ -70,7 +68,7 @@ public partial class BoardDemo : MonoBehaviour {
                 if (diff == "hard") {
                     // On Hard the first duel has a small tries budget; after that a loss in the first
                     // duel or the first mini boss offers a drop to Medium, and anything else ends the character.
-                    bool firstDuel = advNode.type == NodeType.Fight && !save.cleared.Exists(delegate(int cid) { return IsFight(mapNodes[cid].type); });
+                    bool firstDuel = advNode.type == NodeType.Duel && !save.cleared.Exists(delegate(int cid) { return IsFight(mapNodes[cid].type); });
                     bool firstMiniBoss = advNode.type == NodeType.MiniBoss && advNode.miniNo == 1;
                     // The loss is counted before the check. With hardFirstDuelTries = 3, losses 1
                     // and 2 give a retry and loss 3 moves on to the offer. A setting of 0 or 1
@@ -410,7 +408,7 @@ private void LeaveRunToMenu() {
             }
             if (c != null) {
                 bool added = GrantAdventureCard(c);
-                advLines.Add(TF("urn.card", "Inside the urn: {0}", c.Name) + ((c.Kind == CardKind.Unit) ? TF("urn.tier", " (tier {0})", c.Tier) : (c.Rare ? T("urn.rare", " (rare spell!)") : T("urn.spell", " (spell)"))));
+                advLines.Add(TF("urn.card", "Inside the urn: {0}", c.Name) + ((c.Kind == CardKind.Creature) ? TF("urn.tier", " (tier {0})", c.Tier) : (c.Rare ? T("urn.rare", " (rare spell!)") : T("urn.spell", " (spell)"))));
                 if (added) advLines.Add(T("urn.added", "Added to your deck."));
             } else {
                 // The integer Random.Range leaves out its upper bound, so the +1 makes urnGoldMax
@@ -429,7 +427,7 @@ private void LeaveRunToMenu() {
             // Returns the first unit of the same family one tier up, in dictionary order, or null
             // when the card is at the top of its line.
             foreach (CardDef o in data.Cards.Values)
-                if (o.Kind == CardKind.Unit && o.Family == c.Family && o.Tier == c.Tier + 1) return o;
+                if (o.Kind == CardKind.Creature && o.Family == c.Family && o.Tier == c.Tier + 1) return o;
             return null;
         }
         /// <summary>

@@ -53,21 +53,6 @@ namespace CardGame.Board
 
         public const string SfxRoot = "Assets/Fantasy_Game_16bit";
 
-        /// <summary>
-        /// Three groups of relative clip paths, one group per inner array, holding 8, 4 and 2
-        /// entries.
-        /// </summary>
-        public static readonly string[][] SfxTable =
-        {
-            new[]
-            {
-                "Fight_Sounds/Barehand_Atk_1", "Fight_Sounds/Barehand_Atk_2", "Fight_Sounds/Barehand_Atk_3",
-                "Fight_Sounds/Barehand_Atk_4", "Fight_Sounds/Barehand_cry_1", "Fight_Sounds/Barehand_cry_2",
-                "Fight_Sounds/Barehand_cry_3", "Fight_Sounds/Barehand_cry_4"
-            },
-            new[] { "Fight_Sounds/Demon_Hit_1", "Fight_Sounds/Demon_Hit_2", "Fight_Sounds/Demon_Hit_3", "Fight_Sounds/Demon_Hit_4" },
-            new[] { "Fight_Sounds/Player_Die_1", "Fight_Sounds/Player_Die_2" }
-        };
 
         /// <summary>
         /// Pool of eight 2D voices created once by LoadSfx; until then it is null and PlaySfx
@@ -532,30 +517,6 @@ namespace CardGame.Board
 
         public const string EffectRoot = "Assets/GabrielAguiarProductions/UniqueToonProjectilesVol_1/Prefabs/";
 
-        /// <summary>
-        /// Eighteen rows of two columns; each row is read by index, column 0 paired with column 1.
-        /// </summary>
-        public static readonly string[,] EffectTable =
-        {
-            { "Fireball", "Toon_Fireball_Medium_Red" },
-            { "Meteor", "Toon_Meteor" },
-            { "Electra Blast", "energySword_Part" },
-            { "Frost Wizard", "Toon_Frost_Small_Projectile_Blue" },
-            { "Icicles", "Toon_icicle_single" },
-            { "Whirlpool Tornado", "WhirlpoolTornado_Part" },
-            { "Triple Shot", "triple_Part" },
-            { "Burst", "burst_Variant_Part" },
-            { "Lightning", "Toon_Lightning_Path" },
-            { "Launch", "LaunchLightningCylind_Part" },
-            { "Icebolt", "Toon_Icebolt" },
-            { "Tornado", "Toon_Tornado 1" },
-            { "Smoke", "Toon_White_Big_Smoke" },
-            { "Death", "Toon_Death" },
-            { "Explosion", "explosion_Part" },
-            { "Slash", "Slash_Part" },
-            { "Star", "Star" },
-            { "Trail", "Trail_Red_Part" }
-        };
 
         private GameData data;
         private Game game;
@@ -566,7 +527,6 @@ namespace CardGame.Board
         private GUIStyle panelStyle;
         private GUIStyle bigStyle;
 
-        private static readonly string[] AttackStates = { "Attack_1", "Attack_2", "Attack_3" };
 
         /// <summary>
         /// Rebuilds sfxLookup on every call. Entries that are null, have no key or have no clips
