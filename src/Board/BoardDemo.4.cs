@@ -157,7 +157,7 @@ namespace CardGame.Board
                     if (IsTarget(tk, 0))
                     {
                         // Without hero bounds, null is passed, so no champion can be marked.
-                        MarkCreature(haveBounds ? champions[p] : null, Color.yellow, true);
+                        MarkHighlight(haveBounds ? champions[p] : null, Color.yellow, true);
                         // Panel, globe and hero are all click areas for a
                         // player target.
                         if (GUI.Button(r, GUIContent.none, GUIStyle.none)) { PickTarget(tk, 0); }

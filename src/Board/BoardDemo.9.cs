@@ -749,7 +749,7 @@ namespace CardGame.Board
             if (humanPlays && mainMenuOpen) { DrawMainMenu(); return; }
             if (humanPlays && advScreen != AdvScreen.None) { DrawAdventure(); return; }
 
-            if (humanPlays && menuOpen) { DrawDeckMenu(); return; }
+            if (humanPlays && menuOpen) { DrawDeckSelect(); return; }
             if (game == null) return;
 
             // F1 toggles the debug overlay when a human plays.
