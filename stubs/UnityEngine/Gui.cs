@@ -65,7 +65,7 @@ namespace UnityEngine
         {
             get
             {
-                if (white == null) { white = new Texture2D(4, 4); white.SetPixels(Fill(16, Color.white)); white.name = "white"; }
+                if (white == null) { white = new Texture2D(4, 4); white.SetPixels(Fill(16, Color.white)); }
                 return white;
             }
         }
@@ -246,10 +246,11 @@ namespace UnityEngine
             changed = true;
             return typed;
         }
-        public static void DrawTexture(Rect r, Texture image) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend, float aspect) { }
+        /// <summary>Only named textures are recorded (as "image"): the plain fills the board tints stay out of the list.</summary>
+        public static void DrawTexture(Rect r, Texture image) { if (image != null && !string.IsNullOrEmpty(image.name)) Record("image", r, image.name); }
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode) => DrawTexture(r, image);
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend) => DrawTexture(r, image);
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend, float aspect) => DrawTexture(r, image);
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords, bool alphaBlend) { }
 
