@@ -85,6 +85,8 @@ namespace CardGame.Host
             if (i < 0) return false;
             mouse = drawn[i].rect.center;
             Step(At(EventType.MouseDown), At(EventType.MouseUp));
+            // One more frame lets the game's coroutines answer the click before anything else is read.
+            Step();
             return true;
         }
 
