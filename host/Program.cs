@@ -31,12 +31,14 @@ namespace CardGame.Host
             }
             Board.Start(save, !watch);
             string last = "";
+            int played = AudioSource.Played.Count;
             for (int f = 0; f < frames && !Application.quitRequested; f++)
             {
                 if (captions.Count > 0 && Board.Press(captions.Peek())) Console.WriteLine("> " + captions.Dequeue());
                 else Board.Step();
                 string text = Board.Text();
                 if (text != last) Console.WriteLine(last = text);
+                for (; played < AudioSource.Played.Count; played++) Console.WriteLine("~ " + AudioSource.Played[played]);
             }
             UnityEngine.Host.Quit();
             if (captions.Count > 0) Console.WriteLine("never shown: " + captions.Peek());
@@ -61,7 +63,15 @@ namespace CardGame.Host
             Camera.main.transform.LookAt(Vector3.zero);
             var board = new GameObject("Board").AddComponent<BoardDemo>();
             board.humanPlays = humanPlays;
+            // No art or sound ships: the scene's assets are blank placeholders named for their slot.
             board.gameLogo = new Texture2D(4, 4) { name = "logo placeholder" };
+            board.musicTheme = new AudioClip("music theme", 60f);
+            board.musicBattle = new AudioClip("music battle", 60f);
+            board.musicBoss = new AudioClip("music boss", 60f);
+            board.musicWon = new AudioClip("music won", 5f);
+            board.musicLost = new AudioClip("music lost", 5f);
+            foreach (string key in new[] { "card_play", "summon", "attack", "hit", "death", "spell", "click", "won", "lost" })
+                board.sfx.Add(new SfxEntry { key = key, clips = new[] { new AudioClip("sfx " + key, 0.5f) } });
             return board;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using CardGame.Board;
@@ -21,10 +22,11 @@ namespace CardGame.Tests
         const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         protected BoardDemo board;
 
-        protected BoardDemo Start(bool humanPlays = true, string save = null)
+        protected BoardDemo Start(bool humanPlays = true, string save = null, string data = null)
         {
             UnityEngine.Random.InitState(7);
             board = HostBoard.Start(save, humanPlays);
+            if (data != null) Application.streamingAssetsPath = data;
             HostBoard.Step();
             return board;
         }
@@ -71,7 +73,9 @@ namespace CardGame.Tests
         [Fact]
         public void WatchedGamePlaysOutBetweenTwoAgentsAndDrawsTheResult()
         {
-            Start(humanPlays: false);
+            string save = Directory.CreateTempSubdirectory("cg-watch").FullName;
+            int played = AudioSource.Played.Count;
+            Start(humanPlays: false, save: save);
             Assert.NotNull(Game);
             string result = null;
             for (int i = 0; i < 40000 && result == null; i++, HostBoard.Step())
@@ -79,6 +83,55 @@ namespace CardGame.Tests
             Assert.True(Game.IsOver);
             Assert.Equal(Game.Winner < 0 ? "Draw" : "Player " + (Game.Winner + 1) + " wins", result.Substring(0, result.IndexOf("  (")));
             Assert.Contains(GUI.Drawn, d => d.text.Contains("== Game over"));
+            Assert.Contains("sfx card_play", AudioSource.Played.Skip(played));
+            string log = string.Concat(Directory.GetFiles(Path.Combine(save, "duel_logs")).Select(File.ReadAllText));
+            Assert.Contains("Result: " + (Game.Winner < 0 ? "draw" : "seat " + Game.Winner + " wins"), log);
+        }
+
+        [Fact]
+        public void StringsAndIntroComeFromTheDataFolderAndTheMenuPlaysItsMusic()
+        {
+            string data = Directory.CreateTempSubdirectory("cg-data").FullName;
+            Directory.CreateDirectory(Path.Combine(data, "CardGame"));
+            foreach (string f in Directory.GetFiles(EngineDataTests.DataDir()))
+                File.Copy(f, Path.Combine(data, "CardGame", Path.GetFileName(f)));
+            string strings = Path.Combine(data, "CardGame", "strings.json"), intro = Path.Combine(data, "CardGame", "intro.json");
+            File.WriteAllText(strings, File.ReadAllText(strings).Replace("\"Practice duel\"", "\"Duel d'essai\""));
+            File.WriteAllText(intro, File.ReadAllText(intro).Replace("\"Welcome\"", "\"Bienvenue\""));
+            int played = AudioSource.Played.Count;
+
+            Start(data: data);
+            Assert.True(HostBoard.PressWhenShown("Duel d'essai"));
+            Assert.True(HostBoard.PressWhenShown("< Menu"));
+            Assert.True(HostBoard.PressWhenShown("Replay intro"));
+            Assert.True(Shown("Bienvenue"));
+            Assert.True(Shown("1 / 3"));
+            HostBoard.Press("Next");
+            Assert.True(Shown("2 / 3"));
+            Assert.Contains("music theme", AudioSource.Played.Skip(played));
+        }
+
+        [Fact]
+        public void DeckBuilderAddsWithinTheRulesSavesAndReadsTheDeckBack()
+        {
+            string save = Directory.CreateTempSubdirectory("cg-coll").FullName;
+            Start(save: save);
+            HostBoard.PressWhenShown("Practice duel");
+            Assert.True(HostBoard.PressWhenShown("Build a new deck"));
+            for (int i = 0; i < 5; i++) HostBoard.Press("Shell");
+            Assert.True(Shown("in deck 3 / own 3"));
+            Assert.True(HostBoard.Press("x3"));
+            Assert.True(Shown("in deck 2 / own 3"));
+            Assert.True(HostBoard.Press("Save"));
+            Assert.True(Shown("Saved."));
+            Assert.Contains("\"shell\"", File.ReadAllText(Path.Combine(save, "card_collection.json")));
+            UnityEngine.Host.Quit();
+
+            Start(save: save);
+            HostBoard.PressWhenShown("Practice duel");
+            Assert.True(HostBoard.PressWhenShown("Deck 1"));
+            Assert.True(HostBoard.Press("Edit"));
+            Assert.True(Shown("in deck 2 / own 3"));
         }
 
         [Fact]
