@@ -86,13 +86,21 @@ namespace CardGame.Host
 
         public static void Step(int frames) { for (int i = 0; i < frames; i++) Step(); }
 
-        /// <summary>Clicks the middle of the first drawn item whose text (or its first line) is caption and that no later image covers; false when there is none.</summary>
+        /// <summary>
+        /// Clicks the middle of a drawn item whose text (or its first line) is caption and that no
+        /// later image covers, preferring one that is a button or lies under one; "caption#n" takes
+        /// the n-th such item in drawing order. False when none is drawn.
+        /// </summary>
         public static bool Press(string caption)
         {
+            int nth = caption.LastIndexOf('#') > 0 && int.TryParse(caption.Substring(caption.LastIndexOf('#') + 1), out int n) ? n : 0;
+            if (nth > 0) caption = caption.Substring(0, caption.LastIndexOf('#'));
             List<GuiItem> drawn = GUI.Drawn;
-            int i = drawn.FindIndex(d => d.enabled && (d.text == caption || d.text.Split('\n')[0] == caption)
-                && !drawn.Skip(drawn.IndexOf(d) + 1).Any(o => o.kind == "image" && o.rect.Contains(d.rect.center)));
-            if (i < 0) return false;
+            bool Under(int k, string kind) => drawn.Skip(k + 1).Any(o => o.kind == kind && o.enabled && o.rect.Contains(drawn[k].rect.center));
+            List<int> shown = Enumerable.Range(0, drawn.Count).Where(k => drawn[k].enabled && !Under(k, "image")
+                && (drawn[k].text == caption || drawn[k].text.Split('\n')[0] == caption)).ToList();
+            if (shown.Count < Math.Max(1, nth)) return false;
+            int i = nth > 0 ? shown[nth - 1] : shown.FirstOrDefault(k => drawn[k].kind == "button" || Under(k, "button"), shown[0]);
             mouse = drawn[i].rect.center;
             Step(At(EventType.MouseDown), At(EventType.MouseUp));
             // One more frame lets the game's coroutines answer the click before anything else is read.

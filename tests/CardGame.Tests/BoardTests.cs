@@ -65,6 +65,43 @@ namespace CardGame.Tests
             return null;
         }
 
+        /// <summary>Presses the first drawn text that starts with prefix (a button row whose caption carries a number).</summary>
+        protected static bool PressPrefix(string prefix)
+        {
+            GuiItem item = GUI.Drawn.FirstOrDefault(d => d.enabled && d.text.StartsWith(prefix));
+            return item != null && HostBoard.Press(item.text.Split('\n')[0]);
+        }
+
+        /// <summary>From the main menu: a new adventure with the first difficulty and champion, through the intro to the map.</summary>
+        protected void BeginAdventure()
+        {
+            Assert.True(HostBoard.PressWhenShown("New adventure"));
+            Assert.True(HostBoard.Press("Choose"));
+            Assert.True(Shown("Choose your champion"));
+            Assert.True(HostBoard.Press("Choose"));
+            Assert.True(HostBoard.Press("Next") && HostBoard.Press("Next") && HostBoard.Press("Begin"));
+        }
+
+        protected CollectionSave Save => Get<CollectionSave>("save");
+
+        /// <summary>Clicks the first reachable map node of the first kind that has one (kinds by their label's first line).</summary>
+        protected bool Travel(params string[] kinds)
+        {
+            var open = (List<int>)Call("AvailableIds");
+            var names = new Dictionary<string, string> { { "Duel", "Duel" }, { "Urn", "Urn" }, { "Station", "Fusion" }, { "Store", "Store" }, { "MiniBoss", "Mini boss" }, { "Boss", "Boss" } };
+            foreach (string kind in kinds)
+            {
+                int k = 0;
+                foreach (object node in Get<System.Collections.IList>("mapNodes"))
+                {
+                    if (names[node.GetType().GetField("type").GetValue(node).ToString()] != kind) continue;
+                    k++;
+                    if (open.Contains((int)node.GetType().GetField("id").GetValue(node))) return HostBoard.Press(kind + "#" + k);
+                }
+            }
+            return false;
+        }
+
         public void Dispose() => UnityEngine.Host.Quit();
     }
 
@@ -118,7 +155,7 @@ namespace CardGame.Tests
             Start(save: save);
             HostBoard.PressWhenShown("Practice duel");
             Assert.True(HostBoard.PressWhenShown("Build a new deck"));
-            for (int i = 0; i < 5; i++) HostBoard.Press("Shell");
+            for (int i = 0; i < 5; i++) HostBoard.Press("Shell#1");
             Assert.True(Shown("in deck 3 / own 3"));
             Assert.True(HostBoard.Press("x3"));
             Assert.True(Shown("in deck 2 / own 3"));
@@ -277,6 +314,76 @@ namespace CardGame.Tests
             Assert.Equal(gradient.colorKeys, g.colorKeys);
             Assert.Equal(gradient.alphaKeys, g.alphaKeys);
             Assert.Equal(GradientMode.Fixed, g.mode);
+        }
+    
+        [Fact]
+        public void AdventureMapUrnShopAndSaveAreKeptAcrossProfiles()
+        {
+            string dir = Directory.CreateTempSubdirectory("cg-adv").FullName;
+            Start(save: dir);
+            BeginAdventure();
+            Assert.Equal("knight", Save.champion);
+            Assert.NotEqual("", Save.difficulty);
+            string map = HostBoard.Text();
+            int seed = Save.runSeed, cards = (int)Call("TotalOwned");
+
+            Assert.True(HostBoard.Press("Urn"));
+            Assert.True(Shown("You open the urn"));
+            HostBoard.Press("Continue");
+            Assert.Equal(cards + 1, (int)Call("TotalOwned"));
+            Assert.Contains(Save.cleared, id => id == Save.pos);
+
+            int gold = Save.gold;
+            Assert.True(HostBoard.Press("Wandering shop"));
+            Assert.True(PressPrefix("Random tier 1 creature"));
+            Assert.True(Save.gold < gold);
+            Assert.Equal(cards + 2, (int)Call("TotalOwned"));
+            HostBoard.PressWhenShown("Leave the shop");
+
+            // Practice uses its own collection file; the adventure comes back from its save.
+            Assert.True(HostBoard.Press("Main menu"));
+            Assert.True(HostBoard.Press("Practice duel"));
+            Assert.NotEqual(seed, Save.runSeed);
+            HostBoard.Press("< Menu");
+            Assert.True(HostBoard.Press("Continue adventure"));
+            Assert.Equal(seed, Save.runSeed);
+            Assert.Equal(cards + 2, (int)Call("TotalOwned"));
+            Assert.Contains("\"runSeed\": " + seed, File.ReadAllText(Path.Combine(dir, "adventure_save.json")));
+            Assert.True(Shown("Urn\ndone"));
+            Assert.Equal(map.Split(" | ").Count(t => t.StartsWith("Duel")), HostBoard.Text().Split(" | ").Count(t => t.StartsWith("Duel")));
+        }
+
+        [Fact]
+        public void AdventureDuelIsPlayedAndItsResultPaysGoldAndXp()
+        {
+            Start();
+            board.minCardsForDuel = 1;
+            BeginAdventure();
+            // Walks the first rows until a duel is reachable.
+            for (int i = 0; i < 20 && !Shown("Fight") && !Shown("Coin flip"); i++)
+                if (!HostBoard.Press("Continue") && !HostBoard.Press("Leave the store") && !HostBoard.Press("Leave the station"))
+                    Travel("Duel", "Urn", "Store", "Fusion");
+            int gold = Save.gold, xp = Save.xp;
+            if (Shown("Fight")) HostBoard.Press("Fight");
+            Assert.True(HostBoard.PressWhenShown("Click anywhere to start"));
+            string result = PlayHumanToEnd();
+            Assert.NotNull(result);
+            if (result == "Victory")
+            {
+                Assert.True(Save.gold > gold && Save.xp > xp);
+                Assert.True(HostBoard.Press("Continue"));
+                Assert.True(Shown("Choose a card to keep"));
+                CardDef pick = Get<List<CardDef>>("advChoices")[0];
+                int owned = (int)Call("Owned", pick.Id);
+                Assert.True(HostBoard.Press(pick.Name));
+                Assert.Equal(owned + 1, (int)Call("Owned", pick.Id));
+            }
+            else
+            {
+                Assert.True(Save.gold <= gold);
+                Assert.True(HostBoard.Press("Back to the map"));
+            }
+            Assert.Contains(Save.cleared, id => id == Save.pos);
         }
     }
 }
