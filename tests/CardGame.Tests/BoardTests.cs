@@ -84,6 +84,21 @@ namespace CardGame.Tests
 
         protected CollectionSave Save => Get<CollectionSave>("save");
 
+        /// <summary>
+        /// One step of a walk that is not on the map: an encounter is fought, a duel played to its end
+        /// and its result taken, a reward's first card kept, a found card accepted. False on the map.
+        /// </summary>
+        protected bool PassScreen()
+        {
+            if (HostBoard.Press("Fight") || HostBoard.Press("Continue") || HostBoard.Press("Back to the map") || HostBoard.Press("Keep trying")
+                || HostBoard.Press("Claim your reward") || HostBoard.Press("Leave the store") || HostBoard.Press("Leave the station")) return true;
+            if (GUI.Drawn.Exists(d => d.text.StartsWith("Choose a card to keep"))) return HostBoard.Press(Get<List<CardDef>>("advChoices")[0].Name);
+            if (!Shown("Coin flip")) return false;
+            HostBoard.PressWhenShown("Click anywhere to start");
+            Assert.NotNull(PlayHumanToEnd());
+            return true;
+        }
+
         /// <summary>Clicks the first reachable map node of the first kind that has one (kinds by their label's first line).</summary>
         protected bool Travel(params string[] kinds)
         {
@@ -384,6 +399,57 @@ namespace CardGame.Tests
                 Assert.True(HostBoard.Press("Back to the map"));
             }
             Assert.Contains(Save.cleared, id => id == Save.pos);
+        }
+    
+        [Fact]
+        public void AdventureStoreSellsAndTheStationFusesAPair()
+        {
+            Start();
+            BeginAdventure();
+            Save.gold = 1000;
+            var data = Get<CardGame.Data.GameData>("data");
+            CardDef pair = data.Cards.Values.First(c => c.Kind == CardKind.Creature && Call("NextInLine", c) != null);
+            CardDef fused = (CardDef)Call("NextInLine", pair);
+            board.GrantCard(pair.Id, 2);
+            bool store = false, station = false;
+            for (int i = 0; i < 200 && !(store && station); i++)
+            {
+                if (Shown("Leave the store"))
+                {
+                    int gold = Save.gold, cards = (int)Call("TotalOwned");
+                    Assert.True(HostBoard.Press(GUI.Drawn.First(d => d.kind == "button" && d.enabled && d.text.EndsWith(" gold")).text));
+                    Assert.True(Save.gold < gold);
+                    Assert.Equal(cards + 1, (int)Call("TotalOwned"));
+                    store = HostBoard.Press("Leave the store");
+                }
+                else if (Shown("Leave the station"))
+                {
+                    int had = (int)Call("Owned", pair.Id), hadFused = (int)Call("Owned", fused.Id);
+                    Assert.True(PressPrefix("Fuse 2 x " + pair.Name + " "));
+                    Assert.Equal(had - 2, (int)Call("Owned", pair.Id));
+                    Assert.Equal(hadFused + 1, (int)Call("Owned", fused.Id));
+                    station = HostBoard.Press("Leave the station");
+                }
+                else if (!PassScreen())
+                    Assert.True(Travel(store ? "Fusion" : "Store", "Urn", store ? "Store" : "Fusion", "Duel", "Mini boss"), HostBoard.Text());
+            }
+            Assert.True(store && station);
+        }
+    
+        [Fact]
+        public void AdventureRunEndsWhenTheBossIsBeaten()
+        {
+            string dir = Directory.CreateTempSubdirectory("cg-run").FullName;
+            Start(save: dir);
+            BeginAdventure();
+            Save.gold = 5000;
+            HostBoard.Press("Wandering shop");
+            for (int i = 0; i < 12; i++) PressPrefix("Random tier 1 creature");
+            HostBoard.Press("Leave the shop");
+            for (int i = 0; i < 600 && Get<object>("advScreen").ToString() != "Done"; i++)
+                if (!PassScreen()) Assert.True(Travel("Boss", "Mini boss", "Duel", "Urn", "Store", "Fusion"), HostBoard.Text());
+            Assert.True(Get<object>("advScreen").ToString() == "Done", Get<object>("advScreen") + " :: " + HostBoard.Text());
+            Assert.Equal(1, Save.journeysDone);
         }
     }
 }
