@@ -46,20 +46,28 @@ namespace CardGame.Tests
         }
 
         /// <summary>
-        /// Plays the human seat from the board's own buttons to the end: each turn the first creature
-        /// the engine allows is played from the hand, then everyone eligible attacks.
+        /// Plays the human seat from the board's own buttons to the end: each turn the cards the
+        /// engine allows are played from the hand, a target being picked on the board where one is
+        /// asked for, then everyone eligible attacks, each attacker at the other side's first creature.
         /// </summary>
         protected string PlayHumanToEnd(int frames = 40000)
         {
             for (int i = 0; i < frames; i++)
             {
-                string seen = StepUntil(1, "Victory", "Defeat", "Draw", "Your turn", "Pick your attackers");
+                string seen = StepUntil(1, "Victory", "Defeat", "Draw", "Your turn", "Pick your attackers", "Pick a target (Esc / right-click cancels)");
                 if (seen == "Victory" || seen == "Defeat" || seen == "Draw") return seen;
                 if (seen == "Pick your attackers") { HostBoard.Press("Select all"); HostBoard.Press("Attack"); continue; }
-                if (GUI.Drawn.Exists(d => d.text.StartsWith("Pick who "))) { HostBoard.Press("Most HP first for the rest"); continue; }
+                if (GUI.Drawn.Exists(d => d.text.StartsWith("Pick who "))) { HostBoard.Press(Game.Players[1].Board[0].Def.Name); continue; }
+                if (seen != null && seen.StartsWith("Pick a target"))
+                {
+                    GameAction t = Get<List<GameAction>>("targetOptions")[0];
+                    HostBoard.Press(t.Target == TargetKind.EnemyPlayer ? "Opponent" : t.Target == TargetKind.OwnPlayer ? "You"
+                        : Game.Players[t.Target == TargetKind.OwnCreature ? 0 : 1].Board.First(c => c.Id == t.TargetId).Def.Name);
+                    continue;
+                }
                 if (seen != "Your turn") continue;
-                GameAction play = Game.GetLegalActions().FirstOrDefault(a => a.Kind == ActionKind.PlayCreature);
-                if (play.Kind == ActionKind.PlayCreature && HostBoard.Press(Game.Players[0].Hand[play.HandIndex].Name)) continue;
+                GameAction play = Game.GetLegalActions().FirstOrDefault(a => a.Kind != ActionKind.DoneMain && a.HandIndex >= 0);
+                if (play.Kind != ActionKind.DoneMain && HostBoard.Press(Game.Players[0].Hand[play.HandIndex].Name)) continue;
                 if (!HostBoard.Press("Attack phase")) HostBoard.Press(Shown("End turn") ? "End turn" : "End turn (no attack)");
             }
             return null;
@@ -201,6 +209,8 @@ namespace CardGame.Tests
             Assert.Equal(Game.Winner < 0 ? "Draw" : Game.Winner == 0 ? "Victory" : "Defeat", result);
             Assert.Contains(Game.Log, l => l.Contains("p0 attacks with"));
             Assert.Contains(Game.Log, l => l.Contains("p0 plays"));
+            Assert.Contains(Game.Log, l => l.Contains("p0 buys ") && l.Contains("shield"));
+            Assert.Contains(Game.Log, l => l.Contains("p0 casts"));
         }
 
         [Fact]
