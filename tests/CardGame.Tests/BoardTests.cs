@@ -261,14 +261,15 @@ namespace CardGame.Tests
             Assert.Equal(targets, Get<List<GameAction>>("targetOptions"));
             Assert.Equal("Targeting", Get<object>("hmode").ToString());
 
-            // A card the engine offers nothing for: the player is told why, and nothing is played.
+            // A card the player can't afford: the player is told why, and nothing is played.
             Call("CancelTargeting");
             Set("humanMessage", "");
-            Call("OnHandCardClicked", 2);
+            PlayerState me = Game.Players[0];
+            int dear = Enumerable.Range(2, me.HandCount - 2).First(i => me.Hand[i].Cost > me.Mana);
+            Call("OnHandCardClicked", dear);
             Assert.Null(Get<GameAction?>("humanAction"));
             Assert.Equal("Main", Get<object>("hmode").ToString());
-            bool poor = Game.Players[0].Hand[2].Cost > Game.Players[0].Mana;
-            Assert.Equal(poor ? "Not enough mana" : "You can't play that now", Get<string>("humanMessage"));
+            Assert.Equal("Not enough mana", Get<string>("humanMessage"));
         }
 
         [Fact]
