@@ -551,16 +551,8 @@ namespace CardGame.Board
 
         void StartHumanMatchWithDeck(DeckDef deck)
         {
-            menuOpen = false;
-            builderOpen = false;
             humanDeckOverride = deck;
-            opponentDeckOverride = null;
-            deckIndexA = 0;
-            int n = data.Decks.Count;
-            // The opponent gets a random starter deck and the match a new seed, from 1 to 999999.
-            deckIndexB = UnityEngine.Random.Range(0, Mathf.Max(1, n));
-            seed = UnityEngine.Random.Range(1, 1000000);
-            StartMatch();
+            StartHumanMatch(0);
         }
 
         // Stable sort for the browser grid: creatures first by tier, spells after.

@@ -26,22 +26,29 @@ namespace CardGame.Board
         private void OpenMenu()
         {
             if (advActive && advNode != null) { AbandonAdventureDuel(); return; }
+            EndDuel();
+            menuOpen = true;
+        }
+
+        /// <summary>Stops the match's coroutines and removes its game, views and deck overrides.</summary>
+        private void EndDuel()
+        {
             StopAllCoroutines();
             ClearViews();
             ResetHuman();
             game = null;
             humanDeckOverride = null;
             opponentDeckOverride = null;
-            menuOpen = true;
         }
 
-        /// <summary>Starts a practice duel with starter deck deckIndex against a random starter deck.</summary>
+        /// <summary>Starts a practice duel with starter deck deckIndex (or the deck override) against a random starter deck.</summary>
         private void StartHumanMatch(int deckIndex)
         {
             menuOpen = false;
             builderOpen = false;
             opponentDeckOverride = null;
             deckIndexA = deckIndex;
+            // The opponent gets a random starter deck and the match a new seed, from 1 to 999999.
             deckIndexB = UnityEngine.Random.Range(0, Mathf.Max(1, data.Decks.Count));
             seed = UnityEngine.Random.Range(1, 1000000);
             StartMatch();

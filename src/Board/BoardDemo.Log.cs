@@ -161,12 +161,7 @@ public partial class BoardDemo : MonoBehaviour {
 /// adventure screen.
 /// </summary>
 private void LeaveRunToMenu() {
-            StopAllCoroutines();
-            ClearViews();
-            ResetHuman();
-            game = null;
-            humanDeckOverride = null;
-            opponentDeckOverride = null;
+            EndDuel();
             advRunOver = false;
             mainMenuOpen = true;
             advScreen = AdvScreen.None;
@@ -178,12 +173,7 @@ private void LeaveRunToMenu() {
         /// otherwise. BeginReward raises any count below 1 to 1.
         /// </summary>
         private void LeaveDuelToMap() {
-            StopAllCoroutines();
-            ClearViews();
-            ResetHuman();
-            game = null;
-            humanDeckOverride = null;
-            opponentDeckOverride = null;
+            EndDuel();
             if (advWon) {
                 if (advNode != null && advNode.type == NodeType.Boss) BeginReward(bossCards);
                 else if (advNode != null && advNode.type == NodeType.MiniBoss) BeginReward(miniBossCards);
