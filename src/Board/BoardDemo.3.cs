@@ -132,8 +132,9 @@ namespace CardGame.Board
                 Event ev = Event.current;
                 // Left click adds a copy and right click removes one. The event is consumed so
                 // that no other control handles the same click, and `r` is already in content
-                // coordinates, as the mouse position is.
-                if (ev.type == EventType.MouseDown && r.Contains(ev.mousePosition))
+                // coordinates, as the mouse position is. A card scrolled out of the grid's view
+                // takes no click.
+                if (overGrid && ev.type == EventType.MouseDown && r.Contains(ev.mousePosition))
                 {
                     if (ev.button == 0) AddCard(cd);
                     else if (ev.button == 1) RemoveCard(cd);

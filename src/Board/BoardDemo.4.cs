@@ -37,7 +37,7 @@ namespace CardGame.Board
                 // MaxLife of 0 becomes 1.
                 int max = Mathf.Max(1, game.MaxLife[p]);
                 float w = 240f;
-                float h = 48f + (shields ? 18f : 0f);
+                float h = 48f + (shields ? 18f : 0f) + (player.Poison > 0 ? 24f : 0f);
 
                 // The panel sits right above the player's hero, with a top-
                 // screen fallback if the hero is somehow behind the camera,

@@ -724,7 +724,7 @@ namespace CardGame.Board
                     if (older.Length > 20)
                     {
                         Array.Sort(older, StringComparer.Ordinal);           // names start with the date
-                        for (int i = 0; i < older.Length - 20; i++) File.Delete(older[i]);
+                        for (int i = 0; i < older.Length - 20; i++) try { File.Delete(older[i]); } catch (Exception) { }
                     }
                     // The callback is hooked only once per component. LogEvent never writes
                     // through Debug, so the callback cannot feed itself.

@@ -310,7 +310,7 @@ namespace CardGame.Board
         /// <summary>
         /// For an even count, slots are centred. With count 4 and slotSpacing s, indices 0..3 give
         /// -1.5s, -0.5s, 0.5s and 1.5s. For an odd count the step shrinks once count passes 6:
-        /// count 9 gives a step of two-thirds s, with x = (index - 4.5) * step.
+        /// count 9 gives a step of two-thirds s, with x = (index - 4) * step.
         /// </summary>
         Vector3 SlotPosition(int player, int index, int count)
         {
@@ -322,7 +322,7 @@ namespace CardGame.Board
             else
             {
                 float step = Mathf.Min(slotSpacing, 6f * slotSpacing / Mathf.Max(1, count));
-                x = (index - count * 0.5f) * step;
+                x = (index - (count - 1) * 0.5f) * step;
             }
             x += xOffset;
             // Seat 0's row sits at negative z and seat 1's at positive z, each half of rowDistance

@@ -183,11 +183,12 @@ namespace CardGame.Engine
             for (int p = 0; p < 2; p++)
             {
                 // Player state is copied through CloneState, and the per-seat champion modifiers
-                // are copied alongside it.
+                // and played card ids are copied alongside it.
                 clone.Players[p] = Players[p].CloneState();
                 clone.MaxLife[p] = MaxLife[p];
                 clone.CostDiscount[p] = CostDiscount[p];
                 clone.CostCap[p] = CostCap[p];
+                clone.PlayedIds[p].UnionWith(PlayedIds[p]);
             }
             return clone;
         }

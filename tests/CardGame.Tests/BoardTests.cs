@@ -185,6 +185,16 @@ namespace CardGame.Tests
             Assert.True(HostBoard.Press("Save"));
             Assert.True(Shown("Saved."));
             Assert.Contains("\"shell\"", File.ReadAllText(Path.Combine(save, "card_collection.json")));
+            // On a short screen, with the grid scrolled so that a hidden card lies under Save,
+            // the click goes to Save and the deck is left as it was.
+            Screen.height = 600;
+            HostBoard.Step(new Event { type = EventType.ScrollWheel, screenMouse = new Vector2(133, 300), delta = new Vector2(0, 2) });
+            Set("builderMessage", null);
+            int cards = Get<Dictionary<string, int>>("editCounts").Values.Sum();
+            try { Assert.True(HostBoard.Press("Save")); }
+            finally { Screen.height = 1080; }
+            Assert.True(Shown("Saved."));
+            Assert.Equal(cards, Get<Dictionary<string, int>>("editCounts").Values.Sum());
             UnityEngine.Host.Quit();
 
             Start(save: save);
