@@ -127,7 +127,7 @@ namespace CardGame.Board
             GUI.Label(new Rect(nameR.x + r.width * 0.14f, nameR.y, nameR.width - r.width * 0.16f, nameR.height), c.Name, frameNameStyle);
 
             // 4) The text panel: attack/health/desc for a creature, the effect for a spell.
-            Rect textR = Frac(r, 0.07f, FlyDirect, 0.86f, 0.30f);
+            Rect textR = Frac(r, 0.07f, 0.6f, 0.86f, 0.30f);
             string body = CardFaceText(c);
             // Cards whose face text is empty get no text panel at all.
             if (body.Length > 0)
@@ -152,18 +152,18 @@ namespace CardGame.Board
 
             // 6) The stat gems - the cost on every card, the rest on a creature only.
             float badge = Mathf.Clamp(r.width * 0.26f, 20f, 60f);
-            DrawBadge(new Rect(r.x - badge * 0.12f, r.y - badge * 0.10f, badge, badge), 0, ShownCost(c).ToString(), Color.white, dim);
+            DrawBadge(new Rect(r.x - badge * 0.12f, r.y - badge * 0.10f, badge, badge), BadgeBlue, ShownCost(c).ToString(), Color.white, dim);
             bool healer = !isSpell && c.TurnHeal > 0;
             if (!isSpell)
             {
                 // A healer shows its per-turn heal on icon 3 in place of attack on icon 2, which
                 // is tinted orange.
-                DrawBadge(new Rect(r.x - badge * 0.12f, r.yMax - badge * 0.88f, badge, badge), healer ? 3 : 2,
+                DrawBadge(new Rect(r.x - badge * 0.12f, r.yMax - badge * 0.88f, badge, badge), healer ? BadgeGreen : BadgeYellow,
                           (healer ? c.TurnHeal : c.Attack).ToString(),
                           healer ? Color.white : new Color(1f, 0.72f, 0.45f, 1f), dim);
                 // One-shot creatures show no health badge.
                 if (!c.OneShot)
-                    DrawBadge(new Rect(r.xMax - badge * 0.88f, r.yMax - badge * 0.88f, badge, badge), 1, c.Health.ToString(), Color.white, dim);
+                    DrawBadge(new Rect(r.xMax - badge * 0.88f, r.yMax - badge * 0.88f, badge, badge), BadgeRed, c.Health.ToString(), Color.white, dim);
             }
 
             GUI.color = keepColor;
@@ -211,7 +211,7 @@ namespace CardGame.Board
         /// </summary>
         void ClearChampionAnims()
         {
-            for (int i = 0; i < 2; i++) { championAnims[i] = null; championDown[i] = false; }
+            for (int i = 0; i < SeatCount; i++) { championAnims[i] = null; championDown[i] = false; }
         }
 
         // Route a call to the named state, blending a little so poses do not snap.
@@ -754,7 +754,7 @@ namespace CardGame.Board
             {
                 // A stamped card is darkened before its stamp text is drawn.
                 Color k = GUI.color;
-                GUI.color = new Color(0f, 0f, 0f, FlyDirect);
+                GUI.color = new Color(0f, 0f, 0f, 0.6f);
                 GUI.DrawTexture(r, Texture2D.whiteTexture);
                 GUI.color = k;
                 GUI.Label(r, popStamp, advTitleStyle ?? GUI.skin.label);

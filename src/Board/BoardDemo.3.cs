@@ -27,7 +27,7 @@ namespace CardGame.Board
         {
             // Dim the background.
             Color old = GUI.color;
-            GUI.color = new Color(0, 0, 0, CardDimUnplayable);
+            GUI.color = new Color(0, 0, 0, 0.55f);
             GUI.DrawTexture(new Rect(0, 0, Screen.width, Screen.height), Texture2D.whiteTexture);
             GUI.color = old;
 
@@ -415,8 +415,8 @@ namespace CardGame.Board
         // The world point a floater should spring from: just above the thing it hit.
         private Vector3 FloaterPoint(CreatureView v)
         {
-            // The floater starts above the creature's model, at its height plus `BombModelMin`.
-            return v.go.transform.position + Vector3.up * (v.height + BombModelMin);
+            // The floater starts above the creature's model, at its height plus 0.9.
+            return v.go.transform.position + Vector3.up * (v.height + 0.9f);
         }
 
         // The floaters themselves, drawn in screen space over the 3D scene. Each one
@@ -458,7 +458,7 @@ namespace CardGame.Board
                 // Lands big and settles.
                 float punch = t < 0.12f ? Mathf.Lerp(1.7f, 1f, t / 0.12f) : 1f;
                 // Holds full strength, then fades over the last stretch.
-                float alpha = t < FlyDirect ? 1f : 1f - (t - FlyDirect) / 0.40f;
+                float alpha = t < 0.6f ? 1f : 1f - (t - 0.6f) / 0.40f;
 
                 floaterStyle.fontSize = Mathf.RoundToInt(f.size * punch);
                 // The y value is flipped because WorldToScreenPoint counts up from the bottom
@@ -585,7 +585,7 @@ namespace CardGame.Board
             if (mine) flyingHandIndex = act.HandIndex;           // it lifts off the display copy
 
             // The flip, the hold and the glide scale with the animation speed, like everything else.
-            float total = flight.reveal ? 0.5f + Mathf.Max(0f, opponentCardHold) + 0.5f : FlyDirect;
+            float total = flight.reveal ? FlyIn + Mathf.Max(0f, opponentCardHold) + FlyOut : FlyDirect;
             while (flight != null && flight.t < total)
             {
                 // Uses `Time.deltaTime` times `speed` (at least 0.1), so the flight stops while
@@ -609,9 +609,9 @@ namespace CardGame.Board
                 // The card reaches the hold rect by t = 0.5, stays there for `hold`, then takes
                 // 0.5 s to reach the table. With a 1 s hold, t = 0.75 is still held, and t = 1.75
                 // is halfway through the glide, at an eased 0.125.
-                if (f.t < 0.5f) r = LerpRect(f.from, f.hold, EaseOutBack(f.t / 0.5f));
-                else if (f.t < 0.5f + hold) r = f.hold;
-                else r = LerpRect(f.hold, f.to, EaseInCubic((f.t - 0.5f - hold) / 0.5f));
+                if (f.t < FlyIn) r = LerpRect(f.from, f.hold, EaseOutBack(f.t / FlyIn));
+                else if (f.t < FlyIn + hold) r = f.hold;
+                else r = LerpRect(f.hold, f.to, EaseInCubic((f.t - FlyIn - hold) / FlyOut));
             }
             else
             {
@@ -713,7 +713,7 @@ namespace CardGame.Board
             if (hl == null) hl = go.AddComponent<HighlightEffect>();
             hl.effectGroup = TargetOptions.Children;      // the object and its children
             hl.outline = 1f;
-            hl.outlineWidth = FlyDirect;
+            hl.outlineWidth = 0.6f;
             hl.outlineQuality = QualityLevel.Highest;
             // Outline by default; the glow is set in UpdateCreatureHighlights once per repaint.
             hl.glow = 0f;

@@ -30,7 +30,7 @@ namespace CardGame.Board
             // The shield line only exists when the config allows shields at all; it adds 18px to
             // the panel height and one row to the stats.
             bool shields = game.Config.ShieldCap > 0;
-            for (int p = 0; p < 2; p++)
+            for (int p = 0; p < SeatCount; p++)
             {
                 PlayerState player = game.Players[p];
                 // Clamped to at least 1 so the life fraction below never divides by zero; a
@@ -111,7 +111,7 @@ namespace CardGame.Board
                 int liveLife = Mathf.Clamp(player.Life, 0, max);
                 // Life is clamped into 0..max before use, so life 25 with max 20 shows "20 / 20"
                 // and a fraction of 1, and negative life shows 0.
-                float liveFrac = (float)liveLife / (float)max;
+                float liveFrac = (float)liveLife / max;
                 if (Event.current.type == EventType.Repaint)
                 {
                     // OnGUI runs several events per frame, so stepping only on Repaint keeps the
@@ -327,7 +327,7 @@ namespace CardGame.Board
         {
             // Full brightness for playable cards on my turn, dimmed when
             // unplayable, half brightness out of turn.
-            return myTurn ? (playable ? 1f : CardDimUnplayable) : 0.5f;
+            return myTurn ? (playable ? 1f : CardDimUnplayable) : CardDimOffTurn;
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace CardGame.Board
                             humanSkipAttack = false;
                             humanDone = true;
                         }
-                        Frame(ra, new Color(1f, BombModelMin, 0.3f, 0.4f + FlyDirect * pulse), 3f);
+                        Frame(ra, new Color(1f, 0.9f, 0.3f, 0.4f + 0.6f * pulse), 3f);
                         by += bh + bg;
                     }
                     Rect re = new Rect(px, by, pw, bh);
@@ -115,7 +115,7 @@ namespace CardGame.Board
                         humanSkipAttack = true;
                         humanDone = true;
                     }
-                    if (!humanCanAttack) Frame(re, new Color(1f, BombModelMin, 0.3f, 0.4f + FlyDirect * pulse), 3f);
+                    if (!humanCanAttack) Frame(re, new Color(1f, 0.9f, 0.3f, 0.4f + 0.6f * pulse), 3f);
                 }
                 else if (hmode == HumanMode.Targeting)
                 {
@@ -151,7 +151,7 @@ namespace CardGame.Board
                                      : TF("btn.attack_with", "Attack with {0}", attackPick.Count), turnBtnPrimary))
                         humanDone = true;
                     GUI.enabled = true;
-                    if (hasPick) Frame(ra, new Color(1f, BombModelMin, 0.3f, 0.4f + FlyDirect * pulse), 3f);
+                    if (hasPick) Frame(ra, new Color(1f, 0.9f, 0.3f, 0.4f + 0.6f * pulse), 3f);
                     // Clears the picks before finishing, so the turn logic sees an empty
                     // selection.
                     if (GUI.Button(new Rect(px, by + 2 * (bh + bg), pw, bh), T("btn.skip_attack", "Skip attack"), turnBtnSecondary))
@@ -230,7 +230,7 @@ namespace CardGame.Board
                 introBodyStyle = new GUIStyle(GUI.skin.label) { fontSize = 22, alignment = TextAnchor.UpperCenter, wordWrap = true, richText = true };
                 introBodyStyle.normal.textColor = Color.white;
                 introPageStyle = new GUIStyle(GUI.skin.label) { fontSize = 14, alignment = TextAnchor.MiddleCenter };
-                introPageStyle.normal.textColor = new Color(1f, 1f, 1f, FlyDirect);
+                introPageStyle.normal.textColor = new Color(1f, 1f, 1f, 0.6f);
             }
             if (introPages == null || introPages.Count == 0) LoadIntro();
             // Keeps the page index valid after a reload that returned fewer pages.
@@ -360,7 +360,7 @@ namespace CardGame.Board
         {
             // The sound always plays. The visual feedback also needs juiceOn and a live view
             // object.
-            PlaySfx("summon", BombEffectMin);
+            PlaySfx("summon", 0.8f);
             if (!juiceOn || v == null || v.go == null) return;
             Pop(v.go, 0.3f);
             AddShake(0.10f);
@@ -397,17 +397,17 @@ namespace CardGame.Board
         {
             PlaySfx("bomb", 0.7f + 0.3f * size);
             if (!juiceOn) return;
-            AddShake(0.30f + FlyDirect * size);
+            AddShake(0.30f + 0.6f * size);
             HitStop(0.08f + 0.07f * size);
             // The feedback plays at the other player's point, so owner has to be 0 or 1.
-            PlayFeel(feelBigHit, PlayerPoint(1 - owner), BombEffectMin + size);
+            PlayFeel(feelBigHit, PlayerPoint(1 - owner), 0.8f + size);
         }
 
         // Hit size from 0 (weak) to 1 (heavy): the model and the hit effect grow with it.
         // Capped at attack 6.
-        float BombSize(int attack) { return Mathf.Clamp01((attack - 2) / 4f); }
+        float BombSize(int attack) { return Mathf.Clamp01((attack - BombSmallAttack) / (BombBigAttack - BombSmallAttack)); }
         // The spell model:
-        float BombModelScale(float size) { return !juiceOn ? 1f : Mathf.Lerp(BombModelMin, 1.5f, size); }
+        float BombModelScale(float size) { return !juiceOn ? 1f : Mathf.Lerp(BombModelMin, BombModelMax, size); }
         // hit effect:
         float BombEffectScale(float size) { return !juiceOn ? 1f : Mathf.Lerp(BombEffectMin, BombEffectMax, size); }
 
@@ -443,20 +443,20 @@ namespace CardGame.Board
             if (!ReferenceEquals(juiceGame, game))
             {
                 juiceGame = game;
-                for (int p = 0; p < 2; p++)
+                for (int p = 0; p < SeatCount; p++)
                 {
                     juiceLife[p] = game.Players[p].Life;
                     juiceHand[p] = game.Players[p].HandCount;
                 }
                 return;
             }
-            for (int p = 0; p < 2; p++)
+            for (int p = 0; p < SeatCount; p++)
             {
                 int hand = game.Players[p].HandCount;
                 // The draw sound plays only when the hand count grew while the human is playing.
                 // The baseline is updated either way.
                 if (humanPlays && hand > juiceHand[p])
-                    PlaySfx("draw", p == 0 ? BombEffectMin : 0.4f);
+                    PlaySfx("draw", p == 0 ? 0.8f : 0.4f);
                 juiceHand[p] = hand;
                 int life = game.Players[p].Life;
                 // A positive value means life was lost and a negative one means life was gained.
@@ -557,9 +557,9 @@ namespace CardGame.Board
                 float nx = (Mathf.PerlinNoise(Time.unscaledTime * 38f, 0.1f) - 0.5f) * 2f;
                 float ny = (Mathf.PerlinNoise(0.7f, Time.unscaledTime * 38f) - 0.5f) * 2f;
                 tr.position = shakeBasePos + (tr.right * nx + tr.up * ny) * (t * 0.45f);
-                // Trauma decays linearly by BombEffectMax per second of unscaled time, so the
+                // Trauma decays linearly by 2.2 per second of unscaled time, so the
                 // shake still runs during a hit stop.
-                shakeTrauma = Mathf.Max(0f, shakeTrauma - BombEffectMax * Time.unscaledDeltaTime);
+                shakeTrauma = Mathf.Max(0f, shakeTrauma - 2.2f * Time.unscaledDeltaTime);
             }
             // Once trauma reaches zero, the camera is put back exactly at the base position.
             if (shakeTrauma <= 0f && shakeActive)
@@ -637,9 +637,9 @@ namespace CardGame.Board
                 const float c1 = 1.70158f, c3 = c1 + 1f;
                 // e runs from 0 at the start to 1 at the end and overshoots 1 in between.
                 // LerpUnclamped lets that overshoot through, so the object starts at
-                // CardDimUnplayable times its rest scale, swells past it and settles.
+                // 0.55 times its rest scale, swells past it and settles.
                 float e = 1f + c3 * Mathf.Pow(k - 1f, 3) + c1 * Mathf.Pow(k - 1f, 2);   // Back.EaseOut
-                go.transform.localScale = baseScale * Mathf.LerpUnclamped(CardDimUnplayable, 1f, e);
+                go.transform.localScale = baseScale * Mathf.LerpUnclamped(0.55f, 1f, e);
                 yield return null;
             }
             if (go != null) go.transform.localScale = baseScale;

@@ -46,7 +46,7 @@ namespace CardGame.Board
                 if (humanPlays) sb.AppendLine("Champions: you " + humanChampionId + ", opponent " + oppChampionId);
                 if (advActive && save != null) sb.AppendLine("Player: level " + LevelFor(save.xp) + ", xp " + save.xp + ", gold " + save.gold + ", cards owned " + TotalOwned());
                 if (advActive) sb.AppendLine("Difficulty: " + CurrentDifficulty() + ", opponent AI: " + DifficultyAgent());
-                for (int k = 0; k < 2; k++)
+                for (int k = 0; k < SeatCount; k++)
                 {
                     DeckDef d = DeckForSeat(k);
                     Dictionary<string, int> counts = new Dictionary<string, int>();
@@ -69,7 +69,7 @@ namespace CardGame.Board
                     ? (game.Winner < 0 ? "draw" : "seat " + game.Winner + " wins") + " by " + game.EndReason
                     : "unfinished";
                 sb.AppendLine("Result: " + result + (string.IsNullOrEmpty(note) ? "" : " (" + note + ")") + ", " + game.TurnNumber + " turns");
-                for (int k = 0; k < 2; k++)
+                for (int k = 0; k < SeatCount; k++)
                     sb.AppendLine("Seat " + k + " at the end: life " + game.Players[k].Life + "/" + game.MaxLife[k]
                         + (game.Players[k].Poison > 0 ? ", poison " + game.Players[k].Poison : "") + ", deck " + game.Players[k].DeckCount
                         + ", fatigue draws " + game.Players[k].FatigueCount);

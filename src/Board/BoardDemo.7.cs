@@ -101,7 +101,7 @@ namespace CardGame.Board
             // returns early so only one style is drawn.
             if (kpPanel != null)
             {
-                Draw9(box, kpPanel, 5f, 2f);
+                Draw9(box, kpPanel, 5f, KpScale);
                 DrawPixelBar(bar, XpFraction(level, next));
                 // The text fills the space right of the bar: (14 + 520) − (34 + 280) − 24 = 196 px
                 // wide.

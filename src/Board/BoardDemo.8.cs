@@ -149,7 +149,7 @@ namespace CardGame.Board
             {
                 Rect badge = new Rect(r.x - 6f, r.y - 8f, 86f, 24f);
                 Color prev = GUI.color;
-                GUI.color = new Color(BombEffectMin, 0.15f, 0.1f, 1f);
+                GUI.color = new Color(0.8f, 0.15f, 0.1f, 1f);
                 GUI.DrawTexture(badge, Texture2D.whiteTexture);
                 GUI.color = prev;
                 GUI.Label(badge, TF("store.off", "{0}% off!", Mathf.RoundToInt(storeSpecialDiscount * 100f)), heroStyle);
@@ -158,7 +158,7 @@ namespace CardGame.Board
             if (item.sold)
             {
                 Color prevc = GUI.color;
-                GUI.color = new Color(0f, 0f, 0f, FlyDirect);
+                GUI.color = new Color(0f, 0f, 0f, 0.6f);
                 GUI.DrawTexture(r, Texture2D.whiteTexture);
                 GUI.color = prevc;
                 GUI.Label(r, T("store.sold", "SOLD"), advTitleStyle);
@@ -383,7 +383,7 @@ namespace CardGame.Board
         if ((tall == null || tall.Length == 0) && (low == null || low.Length == 0)) return;
 
         // Seeded from the tick count, so each match gets a different layout.
-        var rng = new System.Random((int)Environment.TickCount);
+        var rng = new System.Random(Environment.TickCount);
         sceneryRoot = new GameObject("Scenery");
         var placed = new List<Vector3>();
 

@@ -192,10 +192,10 @@ namespace CardGame.Board
             // The attack noise and the strike begin together.
             PlaySfx("attack", 1f);
             // Each attacker still on screen plays its strike; BackToIdle returns it to Idle after
-            // BombModelMin.
+            // 0.9 s.
             foreach (int id in ids)
                 if (views.TryGetValue(id, out var v))
-                    PlayOnce(v.anim, AttackStates, BombModelMin);
+                    PlayOnce(v.anim, AttackStates, 0.9f);
             yield return Wait(0.4f);
 
             // The engine resolves the attack 0.4 scaled seconds into the strike, so damage lands
@@ -207,12 +207,12 @@ namespace CardGame.Board
 
             // Sync turns the attack's results into damage numbers, hurt animations and deaths.
             Sync();
-            yield return Wait(BombModelMin);
+            yield return Wait(0.9f);
             // Lunging is cleared only for attackers still in views; one killed in the exchange was
             // already removed by Sync.
             foreach (int id in ids)
                 if (views.TryGetValue(id, out var v)) v.lunging = false;
-            yield return Wait(FlyDirect);
+            yield return Wait(0.6f);
         }
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace CardGame.Board
         {
             // Each seat is reconciled separately, and views are matched to that seat by the owner
             // of their creature.
-            for (int p = 0; p < 2; p++)
+            for (int p = 0; p < SeatCount; p++)
             {
                 var alive = game.Players[p].Board;
 
@@ -417,7 +417,7 @@ namespace CardGame.Board
             // The model's lifetime follows sfxLastLength, clamped between 1.6 and 3.5 seconds.
             Destroy(go, Mathf.Clamp(sfxLastLength, 1.6f, 3.5f));
             // Blast effect alongside the sound, on a short fuse.
-            StartCoroutine(DelayedVfx(def.Id + ".hit", go.transform.position + Vector3.up * 1f, FlyDirect, BombEffectScale(strength)));
+            StartCoroutine(DelayedVfx(def.Id + ".hit", go.transform.position + Vector3.up * 1f, 0.6f, BombEffectScale(strength)));
         }
 
         /// <returns>Hit points, one per struck target.</returns>
@@ -521,9 +521,9 @@ namespace CardGame.Board
         Vector3 PlayerPoint(int player)
         {
             // With a champion, the point is championBase raised by championHeight times
-            // CardDimUnplayable. Otherwise it is 1.3 up and 2.6 beyond that seat's row.
+            // 0.55. Otherwise it is 1.3 up and 2.6 beyond that seat's row.
             if (champions[player] != null)
-                return championBase[player] + Vector3.up * (championHeight * CardDimUnplayable);
+                return championBase[player] + Vector3.up * (championHeight * 0.55f);
             return new Vector3(0f, 1.3f, (player == 0 ? -1f : 1f) * (rowDistance * 0.5f + 2.6f));
         }
 
@@ -582,13 +582,13 @@ namespace CardGame.Board
             Quaternion rot = delta.sqrMagnitude > 0.01f ? Quaternion.LookRotation(delta) : Quaternion.identity;
 
             // The muzzle and projectile only play when a projectile effect exists for the card.
-            // The projectile is moved from origin to target over CardDimUnplayable scaled seconds,
+            // The projectile is moved from origin to target over 0.55 scaled seconds,
             // then destroyed.
             if (vfxLookup.ContainsKey(card.Id + ".projectile"))
             {
                 Vfx(card.Id + ".muzzle", origin, rot, 2f);
                 var proj = Vfx(card.Id + ".projectile", origin, rot, 4f);
-                const float dur = CardDimUnplayable;
+                const float dur = 0.55f;
                 float t = 0f;
                 while (t < dur)
                 {
@@ -602,14 +602,14 @@ namespace CardGame.Board
             // The hit effect is tried for every spell, whether or not it had a projectile.
             var hit = Vfx(card.Id + ".hit", to, Quaternion.identity, 3f);
             // A self buff gets its hit enlarged 1.5 times, plus a floor aura 0.3 scaled seconds
-            // later, sized by BombEffectMax.
+            // later, sized 2.2.
             if (selfBuff)
             {
                 if (hit != null) ScaleEffect(hit, 1.5f);
-                StartCoroutine(DelayedVfx(card.Id + ".aura", new Vector3(to.x, 0.1f, to.z), 0.3f, BombEffectMax));
+                StartCoroutine(DelayedVfx(card.Id + ".aura", new Vector3(to.x, 0.1f, to.z), 0.3f, 2.2f));
             }
             JuiceSpellHit(to);
-            yield return Wait(BombEffectMin);
+            yield return Wait(0.8f);
         }
 
         /// <summary>
@@ -765,7 +765,7 @@ namespace CardGame.Board
 
             if (humanPlays && firstTurnPopup) SwallowFirstTurnPopupClick();
 
-            for (int p = 0; showDebug && p < 2; p++)
+            for (int p = 0; showDebug && p < SeatCount; p++)
             {
                 var ps = game.Players[p];
                 var deckDef = DeckForSeat(p);
@@ -816,7 +816,7 @@ namespace CardGame.Board
                 int cap = Mathf.Max(1, game.Config.ManaCap);
                 float step = orbSize + 4f;
                 float x0 = Screen.width - cap * step - 24f;
-                for (int p = 0; p < 2; p++)
+                for (int p = 0; p < SeatCount; p++)
                 {
                     var ps = game.Players[p];
                     // Player 1 at the bottom (Iris), player 2 at the top (Garin).

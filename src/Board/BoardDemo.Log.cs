@@ -590,9 +590,9 @@ private void LeaveRunToMenu() {
                 f = Mathf.Clamp01((float)(save.xp - cur) / Mathf.Max(1, next - cur));
             }
             Color oldColor = GUI.color;
-            GUI.color = new Color(0f, 0f, 0f, CardDimUnplayable);
+            GUI.color = new Color(0f, 0f, 0f, 0.55f);
             GUI.DrawTexture(r, Texture2D.whiteTexture);
-            GUI.color = new Color(0.25f, CardDimUnplayable, 1f, 1f);
+            GUI.color = new Color(0.25f, 0.55f, 1f, 1f);
             // The fill is drawn 2 pixels inside the dark background on every side.
             GUI.DrawTexture(new Rect(r.x + 2, r.y + 2, (r.width - 4) * f, r.height - 4), Texture2D.whiteTexture);
             GUI.color = oldColor;

@@ -274,8 +274,7 @@ namespace CardGame.Board
         private bool difficultyPickOpen;
         private GUIStyle diffBodyStyle;
         /// <summary>
-        /// Also passed as the sizeScale of heal bubbles in DrawStatusBubbles, so those bubbles are
-        /// drawn 1.1 times the base size.
+        /// Seconds a damage or healing number floats before it is gone.
         /// </summary>
         private const float FloaterLife = 1.1f;
         private GUIStyle floaterStyle;
@@ -1117,7 +1116,7 @@ namespace CardGame.Board
                 // Strength is the remaining time over 0.5 s, clamped to 1: 0.25 s left gives 0.5.
                 // Seed + 50 keeps heal bubbles from sharing positions with poison bubbles in the
                 // same area.
-                DrawBubbles(area, HealBubble, 16, seed + 50f, Mathf.Clamp01(t / 0.5f), 0.9f, FloaterLife);
+                DrawBubbles(area, HealBubble, 16, seed + 50f, Mathf.Clamp01(t / 0.5f), 0.9f, 1.1f);
             }
         }
 
@@ -1154,7 +1153,7 @@ namespace CardGame.Board
         /// </summary>
         private void TrackPlayerHeal(int p, int pulse)
         {
-            if (bubGame != (object)game)
+            if (bubGame != game)
             {
                 bubGame = game;
                 bubLastPulse[0] = bubLastPulse[1] = -1;

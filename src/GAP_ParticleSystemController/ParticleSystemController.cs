@@ -24,12 +24,11 @@ namespace GAP_ParticleSystemController
         /// </summary>
         public SerializableAnimationCurve(AnimationCurve animCurve)
         {
-            SerializableKeyFrames[] tmpKeys = new SerializableKeyFrames[animCurve.keys.Length];
+            keys = new SerializableKeyFrames[animCurve.keys.Length];
             for (int i = 0; i < animCurve.length; i++)
             {
-                tmpKeys[i] = new SerializableKeyFrames(animCurve.keys[i]);
+                keys[i] = new SerializableKeyFrames(animCurve.keys[i]);
             }
-            keys = tmpKeys;
             postWrapMode = new SerializableWrapMode(animCurve.postWrapMode);
             preWrapMode = new SerializableWrapMode(animCurve.preWrapMode);
         }
@@ -92,15 +91,13 @@ namespace GAP_ParticleSystemController
         public float[] alpha, time;
         public SerializableAlphaKeys(GradientAlphaKey[] gradAlphaKeys)
         {
-            var tmpAlphaKeys = new float[gradAlphaKeys.Length];
-            var tmpKeyTimes = new float[gradAlphaKeys.Length];
+            alpha = new float[gradAlphaKeys.Length];
+            time = new float[gradAlphaKeys.Length];
             for (int i = 0; i < gradAlphaKeys.Length; i++)
             {
-                tmpAlphaKeys[i] = gradAlphaKeys[i].alpha;
-                tmpKeyTimes[i] = gradAlphaKeys[i].time;
+                alpha[i] = gradAlphaKeys[i].alpha;
+                time[i] = gradAlphaKeys[i].time;
             }
-            alpha = tmpAlphaKeys;
-            time = tmpKeyTimes;
         }
         /// <summary>
         /// The output length comes from alpha. The time array must therefore be at least as long,
@@ -131,15 +128,13 @@ namespace GAP_ParticleSystemController
         public SerializableColorKeys(GradientColorKey[] gradColorKeys)
         {
 
-            var tmpColorKeys = new SerializableColor[gradColorKeys.Length];
-            var tmpKeyTimes = new float[gradColorKeys.Length];
+            color = new SerializableColor[gradColorKeys.Length];
+            time = new float[gradColorKeys.Length];
             for (int i = 0; i < gradColorKeys.Length; i++)
             {
-                tmpColorKeys[i] = new SerializableColor(gradColorKeys[i].color);
-                tmpKeyTimes[i] = gradColorKeys[i].time;
+                color[i] = new SerializableColor(gradColorKeys[i].color);
+                time[i] = gradColorKeys[i].time;
             }
-            color = tmpColorKeys;
-            time = tmpKeyTimes;
         }
         public GradientColorKey[] GetColorKeys()
         {
