@@ -402,7 +402,7 @@ namespace CardGame.Board
             // The one-shot model appears between the centre line and the owner's row, a quarter of
             // rowDistance out.
             Vector3 pos = new Vector3(0f, 0f, (player == 0 ? -1f : 1f) * rowDistance * 0.25f);
-            var go = Instance(def, pos, player, out float height);
+            var go = Instance(def, pos, player, out _);
             var anim = go.GetComponentInChildren<Animator>();
             // Without an Explode state it falls back to the first available attack state.
             if (!TryPlay(anim, "Explode", 0.05f))

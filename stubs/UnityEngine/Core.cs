@@ -61,7 +61,7 @@ namespace UnityEngine
             foreach (Transform child in src.transform.children.ToArray())
                 ((GameObject)Clone(child.gameObject, copy.transform)).name = child.gameObject.name;
             if (parent != null) copy.transform.SetParent(parent, false);
-            return original is GameObject ? copy : (Object)copy.GetComponent(original.GetType());
+            return original is GameObject ? copy : copy.GetComponent(original.GetType());
         }
     }
 
